@@ -4,11 +4,11 @@ namespace PdfToJpg
 {
     enum JobState
     {
-        Ready,
-        Busy,
+        Wait,
+        Running,
         Done,
         Failed,
-        Canceled,
+        Stopped,
     }
 
     class Job

@@ -297,7 +297,7 @@ internal class MainForm : System.Windows.Forms.Form
     static System.Windows.Forms.GroupBox Group(string title)
     {
         var g = new System.Windows.Forms.GroupBox { Text = title, Dock = System.Windows.Forms.DockStyle.Fill, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, Padding = new System.Windows.Forms.Padding(10, 4, 10, 6), Margin = new System.Windows.Forms.Padding(0, 0, 0, 8) };
-        var flow = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Fill, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, WrapContents = true };
+        var flow = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Top, AutoSize = true, AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink, WrapContents = true };
         g.Controls.Add(flow);
         return g;
     }
