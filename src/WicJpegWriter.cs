@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 
@@ -14,6 +15,7 @@ namespace PdfToJpg
     {
         readonly string path;
         readonly int quality;
+        readonly int dpi;
         readonly Bitmap bmp;
         int row; // 다음에 채울 줄
 
@@ -21,6 +23,7 @@ namespace PdfToJpg
         {
             this.path = path;
             this.quality = quality;
+            this.dpi = dpi;
             bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             bmp.SetResolution(dpi, dpi);
         }
@@ -46,6 +49,14 @@ namespace PdfToJpg
             {
                 p.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
                 bmp.Save(path, jpeg, p);
+            }
+            // libgdiplus(Mono)는 해상도를 JFIF 머리에 적지 않으므로 직접 적는다(단위 1 = DPI)
+            using (var f = new FileStream(path, FileMode.Open, FileAccess.ReadWrite))
+            {
+                var head = new byte[18];
+                if (f.Read(head, 0, 18) < 18 || head[3] != 0xE0 || System.Text.Encoding.ASCII.GetString(head, 6, 5) != "JFIF\0") return;
+                f.Position = 13;
+                f.Write(new byte[] { 1, (byte)(dpi >> 8), (byte)dpi, (byte)(dpi >> 8), (byte)dpi }, 0, 5);
             }
         }
 
