@@ -135,16 +135,16 @@ internal class MainForm : System.Windows.Forms.Form
         btnClear = Btn("목록 지우기", 96);
         btnClear.Click += delegate { ClearList(); };
         btnHelp = Btn("사용법", 80);
-        btnHelp.Click += delegate { Ui.OpenUrl("https://talleto.pages.dev/apps/pdftojpg/#howto"); };
+        btnHelp.Click += delegate { Ui.OpenUrl(AppInfo.HowtoUrl); };
         tip.SetToolTip(btnHelp, "홈페이지에서 사용법을 봅니다");
         btnReport = Ui.OutlineButton("오류 신고", 88);
         btnReport.Click += delegate { OpenReport(); };
         tip.SetToolTip(btnReport, "문제가 있으면 알려 주세요 (파일 첨부 가능)");
         menuState = new System.Windows.Forms.Label { AutoSize = true, Anchor = System.Windows.Forms.AnchorStyles.Right, Margin = new System.Windows.Forms.Padding(3, 0, 6, 0) };
-        btnReg = RBtn("등록", 64);
-        btnReg.Click += delegate { DoRegister(true); };
-        btnUnreg = Btn("해제", 64);
-        btnUnreg.Click += delegate { DoRegister(false); };
+        btnReg = RBtn(AppInfo.Store ? "켜기" : "등록", 64);
+        if (AppInfo.Store) btnReg.Click += StoreMenuOn_Click; else btnReg.Click += delegate { DoRegister(true); };
+        btnUnreg = Btn(AppInfo.Store ? "끄기" : "해제", 64);
+        if (AppInfo.Store) btnUnreg.Click += StoreMenuOff_Click; else btnUnreg.Click += delegate { DoRegister(false); };
         startState = new System.Windows.Forms.Label { AutoSize = true, Anchor = System.Windows.Forms.AnchorStyles.Right, Margin = new System.Windows.Forms.Padding(3, 6, 6, 0) };
         btnStart = RBtn("등록", 64);
         btnStart.Click += delegate { DoStartMenu(true); };
@@ -161,6 +161,13 @@ internal class MainForm : System.Windows.Forms.Form
         btns.Controls.Add(startState, 5, 1);
         btns.Controls.Add(btnStart, 6, 1);
         btns.Controls.Add(btnStartUn, 7, 1);
+        if (AppInfo.Store)
+        {
+            btnExplorer = Btn("탐색기 다시 시작", 120);
+            btnExplorer.Click += RestartExplorer_Click;
+            btns.Controls.Add(btnExplorer, 4, 0);
+            btnExplorer.Anchor = System.Windows.Forms.AnchorStyles.Right;
+        }
 
         menuState.Text = "우클릭";
         startState.Text = "시작 메뉴";
@@ -570,7 +577,7 @@ internal class MainForm : System.Windows.Forms.Form
 
     void RefreshMenuState()
     {
-        bool on = ShellMenu.IsRegistered;
+        bool on = AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered;
         btnReg.Look = on ? ButtonLook.Done : ButtonLook.Accent;
         tip.SetToolTip(btnReg, (on ? "등록되어 있습니다. " : "") + "탐색기에서 PDF를 우클릭하면 [Vela JPG 변환 - 여기서] [Vela JPG 변환 - 하위 폴더]가 나옵니다");
         btnUnreg.Enabled = on && !running;
@@ -775,7 +782,7 @@ internal class MainForm : System.Windows.Forms.Form
         foreach (System.Windows.Forms.GroupBox g in new[] { gPages, gDpi, gQuality, gSave }) g.Enabled = !on;
         btnAdd.Enabled = btnClear.Enabled = btnReg.Enabled = btnStart.Enabled = !on;
         // The remove buttons stay disabled when nothing is registered.
-        btnUnreg.Enabled = !on && ShellMenu.IsRegistered;
+        btnUnreg.Enabled = !on && (AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered);
         btnStartUn.Enabled = !on && StartMenu.IsRegistered;
         chkOpen.Enabled = !on;
         txtRange.Enabled = !on && rbPages[4].Checked;
