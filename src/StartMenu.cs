@@ -68,8 +68,8 @@ namespace PdfToJpg
         public static void Register()
         {
             var exe = AppInfo.ExePath;
-            Directory.CreateDirectory(Dir);
             var lnk = Shortcut(LinkPath);
+            Directory.CreateDirectory(Dir);
             Set(lnk, "TargetPath", exe);
             Set(lnk, "WorkingDirectory", Path.GetDirectoryName(exe));
             Set(lnk, "IconLocation", exe + ",0");
