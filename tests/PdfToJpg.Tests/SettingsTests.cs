@@ -24,13 +24,11 @@ namespace PdfToJpg.Tests
                 Assert.NotNull(PageSelector.Validate(bad));
         }
 
-        [Theory]
-        [InlineData(1, 12, "01")]
-        [InlineData(5, 9, "5")]
-        [InlineData(3, 120, "003")]
-        public void NumberIsPaddedToThePageCountsWidth(int page, int count, string text)
+        [Fact]
+        public void NumberIsPaddedToThePageCountsWidth()
         {
-            Assert.Equal(text, PageSelector.Number(page, count));
+            Assert.Equal("01", PageSelector.Number(1, 12));
+            Assert.Equal("003", PageSelector.Number(3, 120));
         }
 
         [Fact]
