@@ -43,8 +43,8 @@ namespace PdfToJpg
         private static bool IsCurrent =>
             string.Equals(ExeOf(KeyHere), AppInfo.ExePath, System.StringComparison.OrdinalIgnoreCase) &&
             string.Equals(ExeOf(KeySub), AppInfo.ExePath, System.StringComparison.OrdinalIgnoreCase) &&
-            TextOf(KeyHere) == "Nova JPG 변환 - 여기서" &&
-            TextOf(KeySub) == "Nova JPG 변환 - 하위 폴더" &&
+            TextOf(KeyHere) == AppInfo.MenuHere &&
+            TextOf(KeySub) == AppInfo.MenuSub &&
             ExeOf(Legacy) == null;
 
         private static void Verb(string key, string text, string arg, string exe)
@@ -64,8 +64,8 @@ namespace PdfToJpg
         {
             var exe = AppInfo.ExePath;
             Registry.CurrentUser.DeleteSubKeyTree(Legacy, false);
-            Verb(KeyHere, "Nova JPG 변환 - 여기서", "--rc-here", exe);
-            Verb(KeySub, "Nova JPG 변환 - 하위 폴더", "--rc-sub", exe);
+            Verb(KeyHere, AppInfo.MenuHere, "--rc-here", exe);
+            Verb(KeySub, AppInfo.MenuSub, "--rc-sub", exe);
         }
 
         public static void Unregister()

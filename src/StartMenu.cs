@@ -4,10 +4,10 @@ using System.Reflection;
 
 namespace PdfToJpg
 {
-    // 시작 메뉴 "DraleNex" 그룹에 바로가기를 넣는다. 바로가기는 WScript.Shell로 만든다.
+    // 시작 메뉴 "Iz Apps" 그룹에 바로가기를 넣는다. 바로가기는 WScript.Shell로 만든다.
     internal static class StartMenu
     {
-        public const string Group = "DraleNex";
+        public const string Group = "Iz Apps";
 
         private static string Dir
         {
@@ -16,7 +16,7 @@ namespace PdfToJpg
 
         public static string LinkPath
         {
-            get { return Path.Combine(Dir, "WelsaLio.lnk"); }
+            get { return Path.Combine(Dir, AppInfo.Name + ".lnk"); }
         }
 
         private static object Shortcut(string path)
@@ -92,7 +92,7 @@ namespace PdfToJpg
             foreach (var file in Directory.GetFiles(Dir, "*.lnk"))
             {
                 var name = Path.GetFileNameWithoutExtension(file);
-                if (Array.IndexOf(AppInfo.OldNames, name) >= 0 && !string.Equals(name, "WelsaLio", StringComparison.Ordinal))
+                if (Array.IndexOf(AppInfo.OldNames, name) >= 0 && !string.Equals(name, AppInfo.Name, StringComparison.Ordinal))
                     File.Delete(file);
             }
         }
@@ -104,7 +104,7 @@ namespace PdfToJpg
                 if (!IsRegistered) return;
                 if (!string.Equals(RegisteredExe(), AppInfo.ExePath, StringComparison.OrdinalIgnoreCase) ||
                     !File.Exists(LinkPath) ||
-                    !string.Equals(Path.GetFileName(ActualLinkName()), "WelsaLio.lnk", StringComparison.Ordinal))
+                    !string.Equals(Path.GetFileName(ActualLinkName()), AppInfo.Name + ".lnk", StringComparison.Ordinal))
                 {
                     DeleteOld();
                     if (File.Exists(LinkPath)) File.Delete(LinkPath);

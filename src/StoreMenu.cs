@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
@@ -48,22 +49,29 @@ namespace PdfToJpg
                 progress.Report("탐색기를 끄는 중입니다…");
                 await Task.Run(delegate
                 {
-                    foreach (var p in Process.GetProcessesByName("explorer"))
+                    foreach (var p in Explorers())
                         using (p) { p.Kill(); p.WaitForExit(5000); }
                 });
                 progress.Report("탐색기를 다시 켜는 중입니다…");
                 // 윈도우가 스스로 다시 띄우기도 하므로 잠시 기다린 뒤에도 없을 때만 띄운다
                 await Task.Delay(1500);
-                if (Process.GetProcessesByName("explorer").Length == 0)
+                if (Explorers().Length == 0)
                     Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"));
                 for (int i = 0; i < 20; i++)
                 {
-                    if (Process.GetProcessesByName("explorer").Length > 0) return true;
+                    if (Explorers().Length > 0) return true;
                     await Task.Delay(250);
                 }
                 return false;
             }
             catch (Exception) { return false; }
+        }
+
+        // 이 사용자(세션)의 탐색기만. 다른 사용자가 로그인해 있으면 그쪽 탐색기는 끄지 못하고 세지도 않는다
+        private static Process[] Explorers()
+        {
+            int session = Process.GetCurrentProcess().SessionId;
+            return Process.GetProcessesByName("explorer").Where(delegate(Process p) { return p.SessionId == session; }).ToArray();
         }
     }
 }

@@ -93,6 +93,10 @@ namespace PdfToJpg.Tests
             {
                 Gui.Click(f, "등록");
                 Assert.Equal(AppInfo.ExePath, ShellMenu.RegisteredExe());
+                // The button's hint names the entries as Explorer shows them.
+                var tip = (ToolTip)typeof(MainForm).GetField("tip", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\SystemFileAssociations\.pdf\shell\WelsaLio1Here"))
+                    Assert.Contains("[" + k.GetValue("MUIVerb") + "]", tip.GetToolTip(Gui.Find<Button>(f, "등록")));
                 Assert.True(Gui.Find<Button>(f, "해제").Enabled);
                 Gui.Click(f, "해제");
                 Assert.False(ShellMenu.IsRegistered);
