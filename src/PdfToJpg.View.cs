@@ -40,7 +40,7 @@ internal class MainForm : System.Windows.Forms.Form
 
         SuspendLayout();
         Ui.AutoScale(this);
-        Text = "Iz PDF to JPG " + AppInfo.VersionText;
+        Text = AppInfo.Name + " " + AppInfo.VersionText;
         Icon = AppInfo.AppIcon;
         Font = Ui.Font;
         BackColor = System.Drawing.Color.FromArgb(243, 243, 243);
@@ -595,7 +595,7 @@ internal class MainForm : System.Windows.Forms.Form
         try { StoreMenu.Set(on); }
         catch (System.Exception e)
         {
-            System.Windows.Forms.MessageBox.Show(this, "우클릭 메뉴를 " + (on ? "켜지" : "끄지") + " 못했습니다.\n" + e.Message, "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            System.Windows.Forms.MessageBox.Show(this, "우클릭 메뉴를 " + (on ? "켜지" : "끄지") + " 못했습니다.\n" + e.Message, AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             return;
         }
         RefreshMenuState();
@@ -616,7 +616,7 @@ internal class MainForm : System.Windows.Forms.Form
         }
         else
         {
-            if (System.Windows.Forms.MessageBox.Show(this, "탐색기를 다시 시작할까요?\n(열려 있던 폴더 창은 닫혔다가 다시 열립니다)", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
+            if (System.Windows.Forms.MessageBox.Show(this, "탐색기를 다시 시작할까요?\n(열려 있던 폴더 창은 닫혔다가 다시 열립니다)", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
         }
         // 연속으로 누르지 못하게 막고, 무얼 하는 중인지 보여 준다(멈춘 게 아니다)
         string oldText = btnExplorer?.Text;
@@ -632,7 +632,7 @@ internal class MainForm : System.Windows.Forms.Form
         UpdateStatus();
         if (!ok)
         {
-            System.Windows.Forms.MessageBox.Show(this, "탐색기를 다시 켜지 못했습니다. PC를 다시 켜 주세요.", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            System.Windows.Forms.MessageBox.Show(this, "탐색기를 다시 켜지 못했습니다. PC를 다시 켜 주세요.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
         }
         // Brings this window back to the front once Explorer has restarted.
         Activate();
@@ -644,11 +644,11 @@ internal class MainForm : System.Windows.Forms.Form
         {
             if (on) StartMenu.Register(); else StartMenu.Unregister();
             RefreshMenuState();
-            System.Windows.Forms.MessageBox.Show(this, on ? "시작 메뉴에 등록했습니다.\n시작 → [Iz Apps] → [Iz PDF to JPG]\n\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "시작 메뉴에서 해제했습니다.", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, on ? "시작 메뉴에 등록했습니다.\n시작 → [Iz Apps] → [Iz PDF to JPG]\n\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "시작 메뉴에서 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
         catch (System.Exception e)
         {
-            System.Windows.Forms.MessageBox.Show(this, "시작 메뉴 " + (on ? "등록" : "해제") + "에 실패했습니다.\n" + e.Message, "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            System.Windows.Forms.MessageBox.Show(this, "시작 메뉴 " + (on ? "등록" : "해제") + "에 실패했습니다.\n" + e.Message, AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
         }
     }
 
@@ -658,11 +658,11 @@ internal class MainForm : System.Windows.Forms.Form
         {
             if (on) ShellMenu.Register(); else ShellMenu.Unregister();
             RefreshMenuState();
-            System.Windows.Forms.MessageBox.Show(this, on ? "우클릭 메뉴를 등록했습니다.\n탐색기에서 PDF를 우클릭하면 두 가지가 나옵니다.\n· [Iz JPG 변환 - 여기서]: PDF가 있는 폴더에 저장\n· [Iz JPG 변환 - 하위 폴더]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)\n(윈도우 11은 [추가 옵션 표시] 안)\n\n해상도·화질은 이 창에서 마지막으로 고른 값을 씁니다.\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "우클릭 메뉴를 해제했습니다.", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, on ? "우클릭 메뉴를 등록했습니다.\n탐색기에서 PDF를 우클릭하면 두 가지가 나옵니다.\n· [Iz JPG 변환 - 여기서]: PDF가 있는 폴더에 저장\n· [Iz JPG 변환 - 하위 폴더]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)\n(윈도우 11은 [추가 옵션 표시] 안)\n\n해상도·화질은 이 창에서 마지막으로 고른 값을 씁니다.\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "우클릭 메뉴를 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
         catch (System.Exception e)
         {
-            System.Windows.Forms.MessageBox.Show(this, "우클릭 메뉴 " + (on ? "등록" : "해제") + "에 실패했습니다.\n" + e.Message, "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            System.Windows.Forms.MessageBox.Show(this, "우클릭 메뉴 " + (on ? "등록" : "해제") + "에 실패했습니다.\n" + e.Message, AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
         }
     }
 
@@ -675,14 +675,14 @@ internal class MainForm : System.Windows.Forms.Form
             string e = PageSelector.Validate(settings.Range);
             if (e != null)
             {
-                System.Windows.Forms.MessageBox.Show(this, e, "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                System.Windows.Forms.MessageBox.Show(this, e, AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 txtRange.Focus();
                 return;
             }
         }
         if (settings.SaveTo == SaveMode.Fixed && settings.FixedDir.Length == 0)
         {
-            System.Windows.Forms.MessageBox.Show(this, "저장할 지정 폴더를 고르세요.", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            System.Windows.Forms.MessageBox.Show(this, "저장할 지정 폴더를 고르세요.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             return;
         }
 
@@ -691,7 +691,7 @@ internal class MainForm : System.Windows.Forms.Form
         var todo = jobs.Where(delegate(Job j) { return j.State == JobState.Wait; }).ToList();
         if (todo.Count == 0)
         {
-            System.Windows.Forms.MessageBox.Show(this, jobs.Count == 0 ? "PDF 파일을 넣어 주세요." : "변환할 파일이 없습니다. (완료된 파일은 다시 넣으면 다시 변환합니다)", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, jobs.Count == 0 ? "PDF 파일을 넣어 주세요." : "변환할 파일이 없습니다. (완료된 파일은 다시 넣으면 다시 변환합니다)", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
             return;
         }
 
@@ -804,7 +804,7 @@ internal class MainForm : System.Windows.Forms.Form
     {
         if (running)
         {
-            if (System.Windows.Forms.MessageBox.Show(this, "변환 중입니다. 멈추고 닫을까요?", "Iz PDF to JPG", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes)
+            if (System.Windows.Forms.MessageBox.Show(this, "변환 중입니다. 멈추고 닫을까요?", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes)
             {
                 e.Cancel = true;
                 return;

@@ -104,7 +104,7 @@ namespace PdfToJpg
                 if (!IsRegistered) return;
                 if (!string.Equals(RegisteredExe(), AppInfo.ExePath, StringComparison.OrdinalIgnoreCase) ||
                     !File.Exists(LinkPath) ||
-                    !string.Equals(Path.GetFileName(ActualLinkName()), AppInfo.Name + ".lnk", StringComparison.Ordinal))
+                    !string.Equals(Path.GetFileName(ActualLinkName()), Path.GetFileName(LinkPath), StringComparison.Ordinal))
                 {
                     DeleteOld();
                     if (File.Exists(LinkPath)) File.Delete(LinkPath);
