@@ -191,7 +191,7 @@ internal class MainForm : System.Windows.Forms.Form
         tip.SetToolTip(txtRange, "예: 1-3, 5");
         Flow(gPages).Controls.Add(txtRange);
         Flow(gPages).Controls.Add(Hint("예: 1-3, 5 (모든 파일에 같이 적용, 없는 쪽은 건너뜀)"));
-        rbPages[4].CheckedChanged += delegate { txtRange.Enabled = rbPages[4].Checked && !running; };
+        rbPages[(int)PageMode.Range].CheckedChanged += delegate { txtRange.Enabled = rbPages[(int)PageMode.Range].Checked && !running; };
 
         gDpi = Group("해상도");
         rbDpi = Radios(gDpi, new[] { "150", "200", "300", "500", "1000 DPI" });
@@ -209,15 +209,15 @@ internal class MainForm : System.Windows.Forms.Form
         cmbSub.Items.AddRange(new object[] { "각각", "첫 번째 폴더에" });
         tip.SetToolTip(cmbSub, "각각: PDF마다 자기 이름 폴더에 저장\n첫 번째 폴더에: 여러 PDF를 첫 번째 PDF 이름 폴더 하나에 모두 저장\n(우클릭 [Iz JPG 변환 - 하위 폴더]도 이 설정을 따름)");
         saveFlow.Controls.Add(cmbSub);
-        saveFlow.Controls.SetChildIndex(cmbSub, saveFlow.Controls.IndexOf(rbSave[2]));
-        saveFlow.SetFlowBreak(rbSave[2], true);
+        saveFlow.Controls.SetChildIndex(cmbSub, saveFlow.Controls.IndexOf(rbSave[(int)SaveMode.Fixed]));
+        saveFlow.SetFlowBreak(rbSave[(int)SaveMode.Fixed], true);
         txtDir = new System.Windows.Forms.TextBox { Width = 430, Margin = new System.Windows.Forms.Padding(0, 3, 8, 3) };
         btnBrowse = Btn("찾아보기", 88);
         btnBrowse.Click += delegate { BrowseDir(); };
         Flow(gSave).Controls.Add(txtDir);
         Flow(gSave).Controls.Add(btnBrowse);
-        rbSave[2].CheckedChanged += delegate { txtDir.Enabled = btnBrowse.Enabled = rbSave[2].Checked && !running; };
-        rbSave[1].CheckedChanged += delegate { cmbSub.Enabled = rbSave[1].Checked && !running; };
+        rbSave[(int)SaveMode.Fixed].CheckedChanged += delegate { txtDir.Enabled = btnBrowse.Enabled = rbSave[(int)SaveMode.Fixed].Checked && !running; };
+        rbSave[(int)SaveMode.Sub].CheckedChanged += delegate { cmbSub.Enabled = rbSave[(int)SaveMode.Sub].Checked && !running; };
         cmbSub.SelectedIndexChanged += delegate { UpdateExample(); };
 
         // 설정이 바뀌면 예시를 다시 그린다
@@ -785,9 +785,9 @@ internal class MainForm : System.Windows.Forms.Form
         btnUnreg.Enabled = !on && (AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered);
         btnStartUn.Enabled = !on && StartMenu.IsRegistered;
         chkOpen.Enabled = !on;
-        txtRange.Enabled = !on && rbPages[4].Checked;
-        txtDir.Enabled = btnBrowse.Enabled = !on && rbSave[2].Checked;
-        cmbSub.Enabled = !on && rbSave[1].Checked;
+        txtRange.Enabled = !on && rbPages[(int)PageMode.Range].Checked;
+        txtDir.Enabled = btnBrowse.Enabled = !on && rbSave[(int)SaveMode.Fixed].Checked;
+        cmbSub.Enabled = !on && rbSave[(int)SaveMode.Sub].Checked;
     }
 
     protected override async void OnShown(System.EventArgs e)
