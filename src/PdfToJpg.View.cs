@@ -343,8 +343,7 @@ internal class MainForm : System.Windows.Forms.Form
         rbSave[(int)settings.SaveTo].Checked = true;
         txtDir.Text = settings.FixedDir;
         txtDir.Enabled = btnBrowse.Enabled = settings.SaveTo == SaveMode.Fixed;
-        // Any value other than false selects "첫 번째 폴더에".
-        cmbSub.SelectedIndex = settings.SubFirst != false ? 1 : 0;
+        cmbSub.SelectedIndex = settings.SubFirst ? 1 : 0;
         cmbSub.Enabled = settings.SaveTo == SaveMode.Sub;
         chkOpen.Checked = settings.OpenFolder;
         UpdateExample();
@@ -608,7 +607,6 @@ internal class MainForm : System.Windows.Forms.Form
     /// </summary>
     async void AskRestartExplorer(string head)
     {
-        bool ok;
         if (head != null)
         {
             // 안내 창에서 예를 고를 때만 탐색기를 다시 시작한다
@@ -624,7 +622,7 @@ internal class MainForm : System.Windows.Forms.Form
         status.Text = "탐색기를 다시 시작하는 중입니다…";
         // The Progress is created on the UI thread, so its messages are posted back there. It
         // checks IsDisposed because the form may close meanwhile.
-        ok = await StoreMenu.RestartExplorerAsync(new System.Progress<string>(delegate(string t) { if (!IsDisposed) status.Text = t; }));
+        bool ok = await StoreMenu.RestartExplorerAsync(new System.Progress<string>(delegate(string t) { if (!IsDisposed) status.Text = t; }));
         // The form may have closed during the restart.
         if (IsDisposed) return;
         if (btnExplorer != null) { btnExplorer.Enabled = true; btnExplorer.Text = oldText; }
