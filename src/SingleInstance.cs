@@ -10,12 +10,12 @@ namespace PdfToJpg
     internal static class SingleInstance
     {
         private static readonly string Id = "WelsaLio_RC_" + Environment.UserName;
-        private static System.Threading.Mutex mutex;
+        private static Mutex mutex;
 
         public static bool TryBecomePrimary()
         {
             bool first;
-            mutex = new System.Threading.Mutex(true, @"Local\" + Id, out first);
+            mutex = new Mutex(true, @"Local\" + Id, out first);
             return first;
         }
 
