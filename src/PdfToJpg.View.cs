@@ -207,7 +207,7 @@ internal class MainForm : System.Windows.Forms.Form
         var saveFlow = Flow(gSave);
         cmbSub = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 130, Margin = new System.Windows.Forms.Padding(0, 2, 16, 3) };
         cmbSub.Items.AddRange(new object[] { "각각", "첫 번째 폴더에" });
-        tip.SetToolTip(cmbSub, "각각: PDF마다 자기 이름 폴더에 저장\n첫 번째 폴더에: 여러 PDF를 첫 번째 PDF 이름 폴더 하나에 모두 저장\n(우클릭 [Iz JPG 변환 - 하위 폴더]도 이 설정을 따름)");
+        tip.SetToolTip(cmbSub, "각각: PDF마다 자기 이름 폴더에 저장\n첫 번째 폴더에: 여러 PDF를 첫 번째 PDF 이름 폴더 하나에 모두 저장\n(우클릭 [" + AppInfo.MenuSub + "]도 이 설정을 따름)");
         saveFlow.Controls.Add(cmbSub);
         saveFlow.Controls.SetChildIndex(cmbSub, saveFlow.Controls.IndexOf(rbSave[(int)SaveMode.Fixed]));
         saveFlow.SetFlowBreak(rbSave[(int)SaveMode.Fixed], true);
@@ -578,11 +578,11 @@ internal class MainForm : System.Windows.Forms.Form
     {
         bool on = AppInfo.Store ? StoreMenu.IsOn : ShellMenu.IsRegistered;
         btnReg.Look = on ? ButtonLook.Done : ButtonLook.Accent;
-        tip.SetToolTip(btnReg, (on ? "등록되어 있습니다. " : "") + "탐색기에서 PDF를 우클릭하면 [Iz JPG 변환 - 여기서] [Iz JPG 변환 - 하위 폴더]가 나옵니다");
+        tip.SetToolTip(btnReg, (on ? "등록되어 있습니다. " : "") + "탐색기에서 PDF를 우클릭하면 [" + AppInfo.MenuHere + "] [" + AppInfo.MenuSub + "]가 나옵니다");
         btnUnreg.Enabled = on && !running;
         bool start = StartMenu.IsRegistered;
         btnStart.Look = start ? ButtonLook.Done : ButtonLook.Accent;
-        tip.SetToolTip(btnStart, (start ? "등록되어 있습니다. " : "") + "시작 메뉴 [Iz Apps] 폴더에 바로 가기를 만듭니다");
+        tip.SetToolTip(btnStart, (start ? "등록되어 있습니다. " : "") + "시작 메뉴 [" + StartMenu.Group + "] 폴더에 바로 가기를 만듭니다");
         btnStartUn.Enabled = start && !running;
     }
 
@@ -598,7 +598,7 @@ internal class MainForm : System.Windows.Forms.Form
             return;
         }
         RefreshMenuState();
-        AskRestartExplorer(on ? "우클릭 메뉴를 켰습니다.\n탐색기에서 PDF를 우클릭하면 [Iz PDF to JPG] 아래에 두 가지가 나옵니다.\n· [Iz JPG 변환 - 여기서]: PDF가 있는 폴더에 저장\n· [Iz JPG 변환 - 하위 폴더]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)" : "우클릭 메뉴를 껐습니다.\n다시 쓰려면 [켜기]를 누르세요.");
+        AskRestartExplorer(on ? "우클릭 메뉴를 켰습니다.\n탐색기에서 PDF를 우클릭하면 [" + AppInfo.Name + "] 아래에 두 가지가 나옵니다.\n· [" + AppInfo.MenuHere + "]: PDF가 있는 폴더에 저장\n· [" + AppInfo.MenuSub + "]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)" : "우클릭 메뉴를 껐습니다.\n다시 쓰려면 [켜기]를 누르세요.");
     }
 
     /// <summary>
@@ -642,7 +642,7 @@ internal class MainForm : System.Windows.Forms.Form
         {
             if (on) StartMenu.Register(); else StartMenu.Unregister();
             RefreshMenuState();
-            System.Windows.Forms.MessageBox.Show(this, on ? "시작 메뉴에 등록했습니다.\n시작 → [Iz Apps] → [Iz PDF to JPG]\n\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "시작 메뉴에서 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, on ? "시작 메뉴에 등록했습니다.\n시작 → [" + StartMenu.Group + "] → [" + AppInfo.Name + "]\n\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "시작 메뉴에서 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
         catch (System.Exception e)
         {
@@ -656,7 +656,7 @@ internal class MainForm : System.Windows.Forms.Form
         {
             if (on) ShellMenu.Register(); else ShellMenu.Unregister();
             RefreshMenuState();
-            System.Windows.Forms.MessageBox.Show(this, on ? "우클릭 메뉴를 등록했습니다.\n탐색기에서 PDF를 우클릭하면 두 가지가 나옵니다.\n· [Iz JPG 변환 - 여기서]: PDF가 있는 폴더에 저장\n· [Iz JPG 변환 - 하위 폴더]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)\n(윈도우 11은 [추가 옵션 표시] 안)\n\n해상도·화질은 이 창에서 마지막으로 고른 값을 씁니다.\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "우클릭 메뉴를 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, on ? "우클릭 메뉴를 등록했습니다.\n탐색기에서 PDF를 우클릭하면 두 가지가 나옵니다.\n· [" + AppInfo.MenuHere + "]: PDF가 있는 폴더에 저장\n· [" + AppInfo.MenuSub + "]: PDF 이름 폴더에 저장(각각 / 첫 번째 폴더에: 저장 위치 설정대로)\n(윈도우 11은 [추가 옵션 표시] 안)\n\n해상도·화질은 이 창에서 마지막으로 고른 값을 씁니다.\n이 실행 파일을 다른 곳으로 옮기면 다시 등록하세요." : "우클릭 메뉴를 해제했습니다.", AppInfo.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
         catch (System.Exception e)
         {
